@@ -122,6 +122,13 @@ public sealed class GlobalStoreHardwareInfo
     public int ProductCount { get; set; }
 }
 
+/// <summary>
+/// Product entry of a hardware item.
+/// </summary>
+public sealed class ExternalProductData
+{
+}
+
 public sealed class GlobalStoreHardware2ProgramInfo
 {
     public string Id { get; set; } = string.Empty;

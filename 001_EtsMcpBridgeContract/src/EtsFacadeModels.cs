@@ -15,6 +15,12 @@ namespace EtsMcp.BridgeContract
         public List<TagInfo> Tags { get; set; } = new List<TagInfo>();
     }
 
+    public sealed class TagInfo
+    {
+        public string Label { get; set; } = string.Empty;
+        public string Color { get; set; } = string.Empty;
+    }
+
     public sealed class SetTagArgs
     {
         /// <summary>
@@ -54,6 +60,13 @@ namespace EtsMcp.BridgeContract
     public sealed class ToDoItemListData
     {
         public List<ToDoItemInfo> ToDoItems { get; set; } = new List<ToDoItemInfo>();
+    }
+
+    public sealed class ToDoItemInfo
+    {
+        public string Description { get; set; } = string.Empty;
+        public string ObjectPath { get; set; } = string.Empty;
+        public string CurrentStatus { get; set; } = string.Empty;
     }
 
     public sealed class AddToDoItemArgs
@@ -102,6 +115,12 @@ namespace EtsMcp.BridgeContract
         public List<ProjectHistoryInfo> ProjectHistories { get; set; } = new List<ProjectHistoryInfo>();
     }
 
+    public sealed class ProjectHistoryInfo
+    {
+        public string Text { get; set; } = string.Empty;
+        public DateTime Date { get; set; }
+    }
+
     public sealed class AddProjectHistoryArgs
     {
         public string Text { get; set; } = string.Empty;
@@ -130,6 +149,12 @@ namespace EtsMcp.BridgeContract
     public sealed class ProjectTraceListData
     {
         public List<ProjectTraceInfo> ProjectTraces { get; set; } = new List<ProjectTraceInfo>();
+    }
+
+    public sealed class ProjectTraceInfo
+    {
+        public string Description { get; set; } = string.Empty;
+        public string Details { get; set; } = string.Empty;
     }
 
     public sealed class AddProjectTraceArgs
@@ -431,6 +456,18 @@ namespace EtsMcp.BridgeContract
         public List<MovedGroupAddressData> GroupAddresses { get; set; } = new List<MovedGroupAddressData>();
     }
 
+    public sealed class MovedGroupRangeData
+    {
+        public string Puid { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public string Address { get; set; } = string.Empty;
+        /// <summary>
+        /// Empty after a move to the installation's top level.
+        /// </summary>
+        public string ParentRangePuid { get; set; } = string.Empty;
+        public string ParentRangeName { get; set; } = string.Empty;
+    }
+
     public sealed class MoveGroupRangesArgs
     {
         public List<string> SourceGroupRangePuids { get; set; } = new List<string>();
@@ -476,6 +513,18 @@ namespace EtsMcp.BridgeContract
         public List<MovedLineData> Lines { get; set; } = new List<MovedLineData>();
     }
 
+    public sealed class MovedSegmentData
+    {
+        public string Puid { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        /// <summary>
+        /// The segment's number after the target line re-numbered its segments.
+        /// </summary>
+        public int Number { get; set; }
+        public string ParentLinePuid { get; set; } = string.Empty;
+        public string ParentLineName { get; set; } = string.Empty;
+    }
+
     public sealed class MoveSegmentsArgs
     {
         public List<string> SourceSegmentPuids { get; set; } = new List<string>();
@@ -517,6 +566,15 @@ namespace EtsMcp.BridgeContract
         public string TargetTradePuid { get; set; } = string.Empty;
     }
 
+    public sealed class MovedTradeData
+    {
+        public string Puid { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public string Number { get; set; } = string.Empty;
+        public string ParentTradePuid { get; set; } = string.Empty;
+        public string ParentTradeName { get; set; } = string.Empty;
+    }
+
     public sealed class MoveTradesData
     {
         public bool Moved { get; set; }
@@ -532,6 +590,16 @@ namespace EtsMcp.BridgeContract
         public string TargetBuildingPartPuid { get; set; } = string.Empty;
     }
 
+    public sealed class MovedBuildingPartData
+    {
+        public string Puid { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public string Number { get; set; } = string.Empty;
+        public string ParentBuildingPartPuid { get; set; } = string.Empty;
+        public string ParentBuildingPartName { get; set; } = string.Empty;
+        public int BuildingPartsCount { get; set; }
+    }
+
     public sealed class MoveBuildingPartsData
     {
         public bool Moved { get; set; }
@@ -545,6 +613,15 @@ namespace EtsMcp.BridgeContract
     {
         public List<string> SourceBuildingFunctionPuids { get; set; } = new List<string>();
         public string TargetBuildingPartPuid { get; set; } = string.Empty;
+    }
+
+    public sealed class MovedBuildingFunctionData
+    {
+        public string Puid { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public string Number { get; set; } = string.Empty;
+        public string ParentBuildingPartPuid { get; set; } = string.Empty;
+        public string ParentBuildingPartName { get; set; } = string.Empty;
     }
 
     public sealed class MoveBuildingFunctionsData
@@ -609,6 +686,20 @@ namespace EtsMcp.BridgeContract
         /// doubles lose precision above 2^53.
         /// </summary>
         public ulong DomainAddress { get; set; }
+    }
+
+    /// <summary>
+    /// Post-state of the changed line: its medium read back, its domain address and its segment
+    /// count.
+    /// </summary>
+    public sealed class ChangeLineMediumTypeData
+    {
+        public bool Changed { get; set; }
+        public string Puid { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public string MediumType { get; set; } = string.Empty;
+        public ulong DomainAddress { get; set; }
+        public int SegmentsCount { get; set; }
     }
 
     #endregion

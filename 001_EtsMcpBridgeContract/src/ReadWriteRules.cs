@@ -108,6 +108,11 @@ namespace EtsMcp.BridgeContract
         public SdkMetadataData ? Metadata { get; set; }
     }
 
+    /// <summary>Portable copy of an SDK folder reference.</summary>
+    public sealed class FolderReferenceData
+    {
+    }
+
     /// <summary>Portable copy of SDK-style folder data.</summary>
     public sealed class FolderData
     {

@@ -126,6 +126,28 @@ namespace EtsMcp.BridgeContract
     }
 
     /// <summary>
+    /// Renames one object, picked by Puid.
+    /// </summary>
+    public sealed class RenameArgs
+    {
+        /// <summary>PUID of the object to rename.</summary>
+        public string Puid { get; set; } = string.Empty;
+        /// <summary>New name string.</summary>
+        public string Name { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Result of a rename; Name is read back after the assignment.
+    /// </summary>
+    public sealed class RenameData
+    {
+        /// <summary>PUID of the renamed object.</summary>
+        public string Puid { get; set; } = string.Empty;
+        /// <summary>Name read back after the rename.</summary>
+        public string Name { get; set; } = string.Empty;
+    }
+
+    /// <summary>
     /// Sets a GroupAddress by its 16-bit value. It is held in an int, so values above 65535 are not
     /// blocked by the type.
     /// </summary>
@@ -224,6 +246,24 @@ namespace EtsMcp.BridgeContract
     }
 
     /// <summary>
+    /// Result of a DPT change: the group address's name, address and DPT read-back. An empty
+    /// DatapointType means the type was cleared.
+    /// </summary>
+    public sealed class SetGroupAddressDptData
+    {
+        /// <summary>PUID of the updated GroupAddress.</summary>
+        public string Puid { get; set; } = string.Empty;
+        /// <summary>Name of the updated GroupAddress.</summary>
+        public string Name { get; set; } = string.Empty;
+        /// <summary>ETS address string of the updated GroupAddress.</summary>
+        public string Address { get; set; } = string.Empty;
+        /// <summary>DPT id read back, for example 5.001; empty when cleared.</summary>
+        public string DatapointType { get; set; } = string.Empty;
+        /// <summary>DPT references read back, in the same form as the read side.</summary>
+        public string DatapointTypeRefs { get; set; } = string.Empty;
+    }
+
+    /// <summary>
     /// Sets a GroupRange's security mode. This value is required, unlike the optional one in
     /// SetGroupAddressFlagsArgs.
     /// </summary>
@@ -274,6 +314,34 @@ namespace EtsMcp.BridgeContract
         public string Description { get; set; }
                 /// <summary>PUID of the exact compatible text-details object to update.</summary>
         public string Puid { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Result of a descriptive edit: the three fields read back after the assignment.
+    /// </summary>
+    public sealed class SetDescriptiveDetailsData
+    {
+        /// <summary>PUID of the updated object.</summary>
+        public string Puid { get; set; } = string.Empty;
+        /// <summary>Comment read back.</summary>
+        public string Comment { get; set; } = string.Empty;
+        /// <summary>Description read back.</summary>
+        public string Description { get; set; } = string.Empty;
+        /// <summary>Completion status read back.</summary>
+        public string CompletionStatus { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Result of a text-only edit: comment and description read back.
+    /// </summary>
+    public sealed class SetTextDetailsData
+    {
+        /// <summary>PUID of the updated object.</summary>
+        public string Puid { get; set; } = string.Empty;
+        /// <summary>Comment read back.</summary>
+        public string Comment { get; set; } = string.Empty;
+        /// <summary>Description read back.</summary>
+        public string Description { get; set; } = string.Empty;
     }
 
     /// <summary>
@@ -478,6 +546,35 @@ namespace EtsMcp.BridgeContract
     }
 
     /// <summary>
+    /// ComObject settings read back after an edit; the flags always carry their current values.
+    /// </summary>
+    public sealed class SetGroupObjectSettingsData
+    {
+        /// <summary>ComObjectInstanceRef ID of the updated group object.</summary>
+        public string ComObjectInstanceRefId { get; set; } = string.Empty;
+        /// <summary>Priority read back.</summary>
+        public string Priority { get; set; } = string.Empty;
+        /// <summary>ComObject name read back.</summary>
+        public string Text { get; set; } = string.Empty;
+        /// <summary>Function text read back.</summary>
+        public string FunctionText { get; set; } = string.Empty;
+        /// <summary>Description read back.</summary>
+        public string Description { get; set; } = string.Empty;
+        /// <summary>Communication flag read back.</summary>
+        public bool CommunicationFlag { get; set; }
+        /// <summary>Read flag read back.</summary>
+        public bool ReadFlag { get; set; }
+        /// <summary>Write flag read back.</summary>
+        public bool WriteFlag { get; set; }
+        /// <summary>Transmit flag read back.</summary>
+        public bool TransmitFlag { get; set; }
+        /// <summary>Update flag read back.</summary>
+        public bool UpdateFlag { get; set; }
+        /// <summary>Read-on-init flag read back.</summary>
+        public bool ReadOnInitFlag { get; set; }
+    }
+
+    /// <summary>
     /// Selects a connector by both ComObjectInstanceRefId and GroupAddressId. Both default to
     /// empty, so a client that omits either sends an empty identifier instead of null.
     /// </summary>
@@ -527,6 +624,58 @@ namespace EtsMcp.BridgeContract
         public string Puid { get; set; } = string.Empty;
         /// <summary>ID of the channel to update.</summary>
         public string ChannelId { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Channel fields read back after an edit.
+    /// </summary>
+    public sealed class SetChannelDetailsData
+    {
+        /// <summary>PUID of the DeviceInstance that owns the channel.</summary>
+        public string Puid { get; set; } = string.Empty;
+        /// <summary>ID of the updated channel.</summary>
+        public string ChannelId { get; set; } = string.Empty;
+        /// <summary>Parent module instance ID; empty for a device channel.</summary>
+        public string ParentModuleInstanceId { get; set; } = string.Empty;
+        /// <summary>Channel name read back.</summary>
+        public string Name { get; set; } = string.Empty;
+        /// <summary>Channel description read back.</summary>
+        public string Description { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Optional IP configuration change; Assign (Auto or Fixed) is required, and a null address
+    /// string is left as it is.
+    /// </summary>
+    public sealed class DeviceIpConfigArgs
+    {
+        /// <summary>Assignment mode: Auto or Fixed.</summary>
+        public string Assign { get; set; } = string.Empty;
+        /// <summary>Optional IP address string.</summary>
+        public string IpAddress { get; set; }
+        /// <summary>Optional subnet mask string.</summary>
+        public string SubnetMask { get; set; }
+        /// <summary>Optional default gateway string.</summary>
+        public string DefaultGateway { get; set; }
+        /// <summary>Optional colon-separated MAC address string.</summary>
+        public string MacAddress { get; set; }
+    }
+
+    /// <summary>
+    /// IP configuration read back after an edit.
+    /// </summary>
+    public sealed class DeviceIpConfigData
+    {
+        /// <summary>Assignment mode read back.</summary>
+        public string Assign { get; set; } = string.Empty;
+        /// <summary>IP address read back.</summary>
+        public string IpAddress { get; set; } = string.Empty;
+        /// <summary>Subnet mask read back.</summary>
+        public string SubnetMask { get; set; } = string.Empty;
+        /// <summary>Default gateway read back.</summary>
+        public string DefaultGateway { get; set; } = string.Empty;
+        /// <summary>MAC address read back.</summary>
+        public string MacAddress { get; set; } = string.Empty;
     }
 
     /// <summary>
@@ -732,6 +881,44 @@ namespace EtsMcp.BridgeContract
     }
 
     /// <summary>
+    /// Trade edit. Null leaves a field unchanged.
+    /// </summary>
+    public sealed class SetTradeDetailsArgs
+    {
+        /// <summary>Optional new trade name.</summary>
+        public string Name { get; set; }
+        /// <summary>Optional new trade number.</summary>
+        public string Number { get; set; }
+        /// <summary>Optional new trade description.</summary>
+        public string Description { get; set; }
+        /// <summary>Optional new comment string.</summary>
+        public string Comment { get; set; }
+        /// <summary>Optional new trade completion status.</summary>
+        public string CompletionStatus { get; set; }
+        /// <summary>PUID of the existing Trade to edit.</summary>
+        public string Puid { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Trade fields read back after an edit.
+    /// </summary>
+    public sealed class SetTradeDetailsData
+    {
+        /// <summary>PUID of the updated Trade.</summary>
+        public string Puid { get; set; } = string.Empty;
+        /// <summary>Trade name read back.</summary>
+        public string Name { get; set; } = string.Empty;
+        /// <summary>Trade number read back.</summary>
+        public string Number { get; set; } = string.Empty;
+        /// <summary>Trade description read back.</summary>
+        public string Description { get; set; } = string.Empty;
+        /// <summary>Comment read back.</summary>
+        public string Comment { get; set; } = string.Empty;
+        /// <summary>Completion status read back.</summary>
+        public string CompletionStatus { get; set; } = string.Empty;
+    }
+
+    /// <summary>
     /// BuildingPart edit. Null leaves a field unchanged. For Number, Usage and CurrentLinePuid, an
     /// empty string clears the value.
     /// </summary>
@@ -753,6 +940,29 @@ namespace EtsMcp.BridgeContract
         public string CurrentLinePuid { get; set; }
         /// <summary>PUID of the existing BuildingPart to edit.</summary>
         public string Puid { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// BuildingPart fields read back after an edit.
+    /// </summary>
+    public sealed class SetBuildingPartDetailsData
+    {
+        /// <summary>PUID of the updated BuildingPart.</summary>
+        public string Puid { get; set; } = string.Empty;
+        /// <summary>Building part name read back.</summary>
+        public string Name { get; set; } = string.Empty;
+        /// <summary>Building part number read back.</summary>
+        public string Number { get; set; } = string.Empty;
+        /// <summary>Building part usage read back.</summary>
+        public string Usage { get; set; } = string.Empty;
+        /// <summary>Building part description read back.</summary>
+        public string Description { get; set; } = string.Empty;
+        /// <summary>Comment read back.</summary>
+        public string Comment { get; set; } = string.Empty;
+        /// <summary>Completion status read back.</summary>
+        public string CompletionStatus { get; set; } = string.Empty;
+        /// <summary>PUID of the current Line assigned; empty when none.</summary>
+        public string CurrentLinePuid { get; set; } = string.Empty;
     }
 
     /// <summary>
@@ -852,6 +1062,52 @@ namespace EtsMcp.BridgeContract
     }
 
     /// <summary>
+    /// BuildingFunction edit. Null leaves a field unchanged.
+    /// </summary>
+    public sealed class SetBuildingFunctionArgs
+    {
+        /// <summary>Optional new building function name.</summary>
+        public string Name { get; set; }
+        /// <summary>Optional new building function number.</summary>
+        public string Number { get; set; }
+        /// <summary>Optional new building function description.</summary>
+        public string Description { get; set; }
+        /// <summary>Optional new comment string.</summary>
+        public string Comment { get; set; }
+        /// <summary>Optional new completion status.</summary>
+        public string CompletionStatus { get; set; }
+        /// <summary>Optional function type, by master-data text or number.</summary>
+        public string FunctionType { get; set; }
+        /// <summary>Optional default GroupRange PUID.</summary>
+        public string DefaultGroupRangePuid { get; set; }
+        /// <summary>PUID of the existing BuildingFunction to edit.</summary>
+        public string Puid { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// BuildingFunction fields read back after an edit.
+    /// </summary>
+    public sealed class SetBuildingFunctionData
+    {
+        /// <summary>PUID of the updated BuildingFunction.</summary>
+        public string Puid { get; set; } = string.Empty;
+        /// <summary>Name read back.</summary>
+        public string Name { get; set; } = string.Empty;
+        /// <summary>Number read back.</summary>
+        public string Number { get; set; } = string.Empty;
+        /// <summary>Description read back.</summary>
+        public string Description { get; set; } = string.Empty;
+        /// <summary>Comment read back.</summary>
+        public string Comment { get; set; } = string.Empty;
+        /// <summary>Completion status read back.</summary>
+        public string CompletionStatus { get; set; } = string.Empty;
+        /// <summary>Function type read back.</summary>
+        public string FunctionType { get; set; } = string.Empty;
+        /// <summary>Default GroupRange PUID read back; empty when none.</summary>
+        public string DefaultGroupRangePuid { get; set; } = string.Empty;
+    }
+
+    /// <summary>
     /// Adds BuildingFunctions to one BuildingPart. Count defaults to 1 and Names is not used.
     /// </summary>
     public sealed class AddBuildingFunctionsArgs
@@ -939,5 +1195,20 @@ namespace EtsMcp.BridgeContract
         public string GroupAddressPuid { get; set; }
         /// <summary>PUID of the existing GroupAddressRef to update.</summary>
         public string Puid { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// GroupAddressRef fields read back after an edit.
+    /// </summary>
+    public sealed class SetGroupAddressRefData
+    {
+        /// <summary>PUID of the updated GroupAddressRef.</summary>
+        public string Puid { get; set; } = string.Empty;
+        /// <summary>Role read back.</summary>
+        public string Role { get; set; } = string.Empty;
+        /// <summary>Name read back.</summary>
+        public string Name { get; set; } = string.Empty;
+        /// <summary>Referenced GroupAddress PUID read back; empty when detached.</summary>
+        public string GroupAddressPuid { get; set; } = string.Empty;
     }
 }

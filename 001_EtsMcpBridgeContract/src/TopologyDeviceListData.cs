@@ -78,6 +78,13 @@ public sealed class DeviceModuleInstanceInfo
 }
 
 /// <summary>
+/// Argument of a module instance, as sent over the bridge.
+/// </summary>
+public sealed class ModuleArgumentData
+{
+}
+
+/// <summary>
 /// Result for one device. GroupObjects, Channels and Modules start as empty lists and serialize as
 /// [] when nothing was found; Folders is omitted when null.
 /// </summary>

@@ -70,7 +70,7 @@ public sealed partial class EtsProjectWriteTools
                 $"Unknown unicastBroadcastBlocking '{unicastBroadcastBlocking}'; the value can be On, Off or Auto."));
         // Six bytes means 12 hex characters. Any non-null value, including an empty one, goes
         // through IsHexBytes.
-        if (serialNumber is not null && !IsHexBytes(serialNumber, expectedByteCount: 6))
+        if (serialNumber is not null && !IsHexBytes(serialNumber, count: 6))
             return Task.FromResult(ToolJsonEnvelope("invalid_args",
                 "The serialNumber must be a hex-encoded 6-byte value (12 hex characters, e.g. '0A0B0C0D0E0F')."));
         // A null return means either that ipConfig was omitted or that it failed to parse. Only
@@ -89,7 +89,7 @@ public sealed partial class EtsProjectWriteTools
         // Fields left null are passed through as null so the bridge can tell "not provided" apart
         // from an explicit value.
         return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<SetDeviceConfigurationData>(
-            tool: "set_device_configuration",
+            op: "set_device_configuration",
             args: Args(new SetDeviceConfigurationArgs
             {
                 Puid = devicePuid,
@@ -147,15 +147,15 @@ public sealed partial class EtsProjectWriteTools
         // Assign is forwarded exactly as sent. The check above trims and ignores case, so " FIXED
         // " passes, but it reaches the bridge untrimmed.
         var result = new DeviceIpConfigArgs { Assign = assign };
-        // Parsing stops at the first property that TryStringProperty turns down, and its error is
+        // Parsing stops at the first property that TryReadIpProperty turns down, and its error is
         // what the caller returns. Later properties are not looked at.
-        if (!TryStringProperty(root, "ipAddress", out var ipAddress, out error))
+        if (!TryReadIpProperty(root, "ipAddress", out var ipAddress, out error))
             return null;
         result.IpAddress = ipAddress;
-        if (!TryStringProperty(root, "subnetMask", out var subnetMask, out error))
+        if (!TryReadIpProperty(root, "subnetMask", out var subnetMask, out error))
             return null;
         result.SubnetMask = subnetMask;
-        if (!TryStringProperty(root, "defaultGateway", out var defaultGateway, out error))
+        if (!TryReadIpProperty(root, "defaultGateway", out var defaultGateway, out error))
             return null;
         result.DefaultGateway = defaultGateway;
         // Unlike ipAddress, subnetMask and defaultGateway, a macAddress that is present but not a
@@ -225,7 +225,7 @@ public sealed partial class EtsProjectWriteTools
                 $"Unknown completionStatus '{completionStatus}'; the value can be Undefined, Editing, FinishedDesign, FinishedCommissioning, Tested, Accepted or Locked."));
 
         return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<SetBuildingPartDetailsData>(
-            tool: "set_building_part_details",
+            op: "set_building_part_details",
             args: Args(new SetBuildingPartDetailsArgs
             {
                 Puid = buildingPartPuid,
@@ -276,7 +276,7 @@ public sealed partial class EtsProjectWriteTools
                 $"Unknown completionStatus '{completionStatus}'; the value can be Undefined, Editing, FinishedDesign, FinishedCommissioning, Tested, Accepted or Locked."));
 
         return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<SetTradeDetailsData>(
-            tool: "set_trade_details",
+            op: "set_trade_details",
             args: Args(new SetTradeDetailsArgs
             {
                 Puid = tradePuid,
@@ -315,7 +315,7 @@ public sealed partial class EtsProjectWriteTools
         }
 
         return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<AddBuildingFunctionsData>(
-            tool: "add_building_functions",
+            op: "add_building_functions",
             args: Args(new AddBuildingFunctionsArgs
             {
                 BuildingPartPuid = buildingPartPuid,
@@ -357,7 +357,7 @@ public sealed partial class EtsProjectWriteTools
                 $"Unknown completionStatus '{completionStatus}'; the value can be Undefined, Editing, FinishedDesign, FinishedCommissioning, Tested, Accepted or Locked."));
 
         return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<SetBuildingFunctionData>(
-            tool: "set_building_function",
+            op: "set_building_function",
             args: Args(new SetBuildingFunctionArgs
             {
                 Puid = buildingFunctionPuid,
@@ -396,7 +396,7 @@ public sealed partial class EtsProjectWriteTools
                 "At least one group address puid is required — pass an array of puids as 'groupAddressPuids'."));
 
         return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<LinkBuildingFunctionGaData>(
-            tool: "link_building_function_ga",
+            op: "link_building_function_ga",
             args: Args(new LinkBuildingFunctionGaArgs
             {
                 BuildingFunctionPuid = buildingFunctionPuid,
@@ -421,7 +421,7 @@ public sealed partial class EtsProjectWriteTools
                 "At least one group address ref puid is required — pass an array of puids as 'groupAddressRefPuids'."));
 
         return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<UnlinkBuildingFunctionGaData>(
-            tool: "unlink_building_function_ga",
+            op: "unlink_building_function_ga",
             args: Args(new UnlinkBuildingFunctionGaArgs
             {
                 BuildingFunctionPuid = buildingFunctionPuid,
@@ -459,7 +459,7 @@ public sealed partial class EtsProjectWriteTools
                 "The role exceeds the maximum length of 255 characters."));
 
         return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<SetGroupAddressRefData>(
-            tool: "set_group_address_ref",
+            op: "set_group_address_ref",
             args: Args(new SetGroupAddressRefArgs
             {
                 Puid = groupAddressRefPuid,
@@ -491,7 +491,7 @@ public sealed partial class EtsProjectWriteTools
                 "The SDK documents no name-less Add form for a count above one; pass a name (Add(name, count)) or count=1 (Add() creates the default name)."));
 
         return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<AddTradesData>(
-            tool: "add_trade",
+            op: "add_trade",
             args: Args(new AddTradesArgs
             {
                 ParentTradePuid = tradePuid,

@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using EtsMcp.BridgeContract;
 using ModelContextProtocol.Server;
 
+namespace EtsMcp.Server;
+
 public sealed partial class EtsProjectWriteTools
 {
     [McpServerTool(Name = "set_project_info"), Description("Sets the OPEN project's own metadata — no puid, the open project is the target: name (empty rejected like the SDK's MissingRequiredValueException), comment, completionStatus, contractNumber, projectType, projectStart/projectEnd (ISO-8601 date or date-time strings, parsed locally), projectId (the KNXnet/IP project id [0...4095]), projectNumber and hide16BitGroupsFromLegacyPlugins. Only provided fields are assigned.")]

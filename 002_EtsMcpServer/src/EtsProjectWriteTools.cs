@@ -441,6 +441,100 @@ public sealed partial class EtsProjectWriteTools
         value != null && value.Length == count * 2 && value.All(Uri.IsHexDigit);
 
     /// <summary>
+    /// The seven completion states, matched like the security modes: trimmed and ignoring case.
+    /// </summary>
+    private static bool IsValidCompletionStatus(string? value) =>
+        value?.Trim().ToLowerInvariant() is "undefined" or "editing" or "finisheddesign" or "finishedcommissioning"
+            or "tested" or "accepted" or "locked";
+
+    /// <summary>
+    /// The seventeen project types, matched trimmed and ignoring case.
+    /// </summary>
+    private static bool IsValidProjectType(string? value) =>
+        value?.Trim().ToLowerInvariant() is "apartment" or "familyhouse" or "villa" or "otherresidential" or "hotel"
+            or "airport" or "officebuilding" or "educational" or "leisure" or "entertainment" or "publicbuilding"
+            or "healthcare" or "othercommercial" or "manufacturer" or "cityproject" or "transportation" or "otherother";
+
+    /// <summary>
+    /// Exactly four dot-separated decimal octets, the first one 224..239; shortened forms such as
+    /// "224.1" are not dotted quads and fail.
+    /// </summary>
+    private static bool IsValidMulticastAddress(string? value) =>
+        value?.Split('.') is { Length: 4 } octets
+        && octets.All(o => o.Length is > 0 and <= 3 && o.All(char.IsAsciiDigit) && int.Parse(o) <= 255)
+        && int.Parse(octets[0]) is >= 224 and <= 239;
+
+    /// <summary>
+    /// Accepts an ISO-8601 date or date-time; a value without a zone is taken as UTC, and the
+    /// result is always UTC. Null is false.
+    /// </summary>
+    private static bool TryParseIsoDate(string? value, out DateTime parsed)
+    {
+        parsed = default;
+        return value != null && DateTime.TryParseExact(value.Trim(),
+            ["yyyy-MM-dd", "yyyy-MM-dd'T'HH:mmK", "yyyy-MM-dd'T'HH:mm:ssK", "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK"],
+            System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal,
+            out parsed);
+    }
+
+    /// <summary>
+    /// Shared by the set_*_details tools that carry a completion status. The puid is reported under
+    /// the caller's argument name; null fields are left untouched.
+    /// </summary>
+    private Task<string> SetDetailsCore(
+        string? puid, string argName, string? comment, string? description, string? completionStatus,
+        string op, CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrWhiteSpace(puid))
+        {
+            return Task.FromResult(ToolJsonEnvelope("invalid_args", $"Missing '{argName}' argument."));
+        }
+
+        if (comment == null && description == null && completionStatus == null)
+        {
+            return Task.FromResult(ToolJsonEnvelope("invalid_args",
+                "At least one of 'comment', 'description' or 'completionStatus' must be provided."));
+        }
+
+        // As in the other setters, an empty completionStatus is forwarded as given.
+        if (!string.IsNullOrEmpty(completionStatus) && !IsValidCompletionStatus(completionStatus))
+        {
+            return Task.FromResult(ToolJsonEnvelope("invalid_args",
+                $"Unknown completionStatus '{completionStatus}'; the value can be Undefined, Editing, FinishedDesign, FinishedCommissioning, Tested, Accepted or Locked."));
+        }
+
+        return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<SetDescriptiveDetailsData>(
+            op,
+            Args(new SetDescriptiveDetailsArgs { Puid = puid, Comment = comment, Description = description, CompletionStatus = completionStatus }),
+            cancellationToken: cancellationToken));
+    }
+
+    /// <summary>
+    /// Text-only sibling of SetDetailsCore, for objects that document no completion status.
+    /// </summary>
+    private Task<string> SetTextDetailsCore(
+        string? puid, string argName, string? comment, string? description, string op,
+        CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrWhiteSpace(puid))
+        {
+            return Task.FromResult(ToolJsonEnvelope("invalid_args", $"Missing '{argName}' argument."));
+        }
+
+        if (comment == null && description == null)
+        {
+            return Task.FromResult(ToolJsonEnvelope("invalid_args",
+                "At least one of 'comment' or 'description' must be provided."));
+        }
+
+        return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<SetTextDetailsData>(
+            op,
+            Args(new SetTextDetailsArgs { Puid = puid, Comment = comment, Description = description }),
+            cancellationToken: cancellationToken));
+    }
+
+    /// <summary>
     /// The argument name is passed along with the puid so a missing id is reported under this
     /// tool's parameter. Null fields are left untouched, and an empty string clears the field.
     /// </summary>

@@ -3,7 +3,7 @@ using System.Text.Json;
 using EtsMcp.BridgeContract;
 using ModelContextProtocol.Server;
 
-namespace EtsMcp.Server.Tools;
+namespace EtsMcp.Server;
 
 /// <summary>
 /// Open-project WRITE tools. Each tool forwards to the bridge and wraps the result via
@@ -88,7 +88,7 @@ public sealed partial class EtsProjectWriteTools
             StartAddressOrOffset = startAddressOrOffset,
             Source = source,
             ApplicationVersion = applicationVersion,
-        }), ct: cancellationToken));
+        }), cancellationToken: cancellationToken));
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ public sealed partial class EtsProjectWriteTools
         return ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<ImportProductDataData>("import_product_data", Args(new ImportProductDataArgs
         {
             FileNames = fileNames.ToList(),
-        }), ct: cancellationToken));
+        }), cancellationToken: cancellationToken));
     }
 
     /// <summary>
@@ -134,7 +134,7 @@ public sealed partial class EtsProjectWriteTools
         {
             Manufacturer = manufacturer,
             CatalogItem = catalogItem,
-        }), ct: cancellationToken));
+        }), cancellationToken: cancellationToken));
 
     /// <summary>
     /// There is no local validation here: the puid list is copied and sent as given. The bridge
@@ -148,7 +148,7 @@ public sealed partial class EtsProjectWriteTools
         => ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<DeleteDevicesData>("delete_device", Args(new DeleteDevicesArgs
         {
             DevicePuids = devicePuids.ToList(),
-        }), ct: cancellationToken));
+        }), cancellationToken: cancellationToken));
 
     /// <summary>
     /// The checks run in a fixed order: puids first, then the target, then the strategy. The first
@@ -200,7 +200,7 @@ public sealed partial class EtsProjectWriteTools
             StrategyRangePuid = strategyRangePuid,
             StrategyStartAddressOrOffset = strategyStartAddressOrOffset,
             StrategyOffset = strategyOffset,
-        }), ct: cancellationToken));
+        }), cancellationToken: cancellationToken));
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ public sealed partial class EtsProjectWriteTools
             Count = count,
             AddressAllocation = addressAllocation,
             StartAddressOrOffset = startAddressOrOffset,
-        }), ct: cancellationToken));
+        }), cancellationToken: cancellationToken));
 
     /// <summary>
     /// The shared helper receives nameof(areaPuids), so its messages name the parameter the caller
@@ -253,7 +253,7 @@ public sealed partial class EtsProjectWriteTools
             MediumType = mediumType,
             AddressAllocation = addressAllocation,
             StartAddressOrOffset = startAddressOrOffset,
-        }), ct: cancellationToken));
+        }), cancellationToken: cancellationToken));
 
     /// <summary>
     /// Routed through the same helper as the other multi-puid deletes. Only the operation name and
@@ -307,7 +307,7 @@ public sealed partial class EtsProjectWriteTools
             DomainAddress = domainAddress,
             MediumType = mediumType,
             Names = names?.ToList(),
-        }), ct: cancellationToken));
+        }), cancellationToken: cancellationToken));
     }
 
     /// <summary>
@@ -320,7 +320,7 @@ public sealed partial class EtsProjectWriteTools
         => ToolJson.WrapAsync(() => _bridge.CallDetailedAsync<DeleteObjectData>("delete_segment", Args(new PuidArgs
         {
             Puid = segmentPuid,
-        }), ct: cancellationToken));
+        }), cancellationToken: cancellationToken));
 
     /// <summary>
     /// No local argument checks are made here. A beyond-range startAddressOrOffset or an
@@ -343,7 +343,7 @@ public sealed partial class EtsProjectWriteTools
             Count = count,
             AddressAllocation = addressAllocation,
             StartAddressOrOffset = startAddressOrOffset,
-        }), ct: cancellationToken));
+        }), cancellationToken: cancellationToken));
 
     /// <summary>
     /// The owning-range lookup and the free-style case are not handled here. They come back from
@@ -379,7 +379,7 @@ public sealed partial class EtsProjectWriteTools
             RangeWidth = rangeWidth,
             AddressAllocation = addressAllocation,
             StartAddressOrOffset = startAddressOrOffset,
-        }), ct: cancellationToken));
+        }), cancellationToken: cancellationToken));
 
     /// <summary>
     /// Same shared delete path. Only the puid array, its parameter name and the operation name
