@@ -16,7 +16,8 @@ internal static class HttpEndpoint
     public static WebApplication Build(BrokerHost broker, string urls, string apiKey, Func<Task> stopBroker)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders().AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace);
+        builder.Logging.ClearProviders().AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace)
+            .AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.WebHost.UseUrls(urls);
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddSingleton(broker);
@@ -24,16 +25,21 @@ internal static class HttpEndpoint
         builder.Services
             .AddMcpServer(o => o.ServerInfo = new() { Name = ServerIdentity.Name, Version = ServerIdentity.Version })
 #pragma warning disable MCPEXP002 // RunSessionHandler is experimental; it is the one place a session's end is seen.
-            .WithHttpTransport(o => o.RunSessionHandler = async (_, server, cancellationToken) =>
+            .WithHttpTransport(o =>
             {
-                try
+                // Sessions let the dashboard show each MCP client from its initialize to its end.
+                o.Stateless = false;
+                o.RunSessionHandler = async (_, server, cancellationToken) =>
                 {
-                    await server.RunAsync(cancellationToken);
-                }
-                finally
-                {
-                    broker.LeaveMcp(server.SessionId ?? string.Empty);
-                }
+                    try
+                    {
+                        await server.RunAsync(cancellationToken);
+                    }
+                    finally
+                    {
+                        broker.LeaveMcp(server.SessionId ?? string.Empty);
+                    }
+                };
             })
 #pragma warning restore MCPEXP002
             .WithTools<EtsProjectWriteTools>()
