@@ -116,11 +116,15 @@ internal sealed class DesktopController(BrokerHost broker, string urls, string a
     public async Task<DashboardViewState> ForceStopAsync(bool confirmed, CancellationToken cancellationToken = default)
     {
         var target = await GetForceStopTargetAsync(cancellationToken);
-        if (!confirmed || target.IsCurrentProcess)
+        if (!confirmed)
         {
-            _status = target.IsCurrentProcess
-                ? "The broker runs in this process; use Stop instead."
-                : $"Force stop ends process {target.ProcessId} ({target.ExecutablePath}); it needs confirmation.";
+            _status = $"Force stop ends process {target.ProcessId} ({target.ExecutablePath}); it needs confirmation.";
+            return View();
+        }
+
+        if (target.IsCurrentProcess)
+        {
+            _status = "The broker runs in this process; use Stop instead.";
             return View();
         }
 
