@@ -442,8 +442,15 @@ public sealed class ProjectModel
             device.Props["mediumType"] = item.MediumType;
             device.Props["tradePuid"] = a.TradePuid ?? string.Empty;
             device.Props["buildingPartPuid"] = a.BuildingPartPuid ?? string.Empty;
-            item.Channels.ForEach(c => New("channel", device.Puid, c).Props["channelId"] = $"CH-{item.Channels.IndexOf(c) + 1}");
-            item.GroupObjects.ForEach(o => New("groupObject", device.Puid, o).Puid = $"{device.Puid}_O-{item.GroupObjects.IndexOf(o) + 1}");
+            for (var n = 0; n < item.Channels.Count; n++)
+            {
+                New("channel", device.Puid, item.Channels[n]).Props["channelId"] = $"CH-{n + 1}";
+            }
+
+            for (var n = 0; n < item.GroupObjects.Count; n++)
+            {
+                New("groupObject", device.Puid, item.GroupObjects[n]).Puid = $"{device.Puid}_O-{n + 1}";
+            }
             data.Devices.Add(new AddedDeviceInfo { Puid = device.Puid, Name = device.Name, IndividualAddress = segment == null ? null : AddressText(device) });
         }
 
