@@ -381,9 +381,22 @@ public sealed class BrokerHost : IBrokerControl, IAsyncDisposable
         {
             while (true)
             {
-                await server.WaitForConnectionAsync(_stop.Token);
+                // The next instance exists before this one accepts: on Unix an instance that
+                // accepts lets go of the shared listening socket, which closes, resetting the
+                // clients still queued on it, once no instance holds it.
+                var next = NewServer(PipeName, NamedPipeServerStream.MaxAllowedServerInstances);
+                try
+                {
+                    await server.WaitForConnectionAsync(_stop.Token);
+                }
+                catch
+                {
+                    await next.DisposeAsync();
+                    throw;
+                }
+
                 _ = HandleSetupAsync(server);
-                server = NewServer(PipeName, NamedPipeServerStream.MaxAllowedServerInstances);
+                server = next;
             }
         }
         catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException or IOException)
