@@ -29,7 +29,7 @@ public sealed class ControllerTests
     [Fact]
     public async Task External_AttachesAsDashboardAndAsksTheOwnerToStop()
     {
-        var (owner, stop) = await StartOwnerAsync();
+        var owner = await TestHost.StartListenerAsync();
         await using var _ = owner.Broker;
         await using var __ = owner.App;
         var panel = TestHost.StartStandIn(owner.Broker.PipeName, Guid, "Watched");
@@ -45,7 +45,7 @@ public sealed class ControllerTests
             Assert.Equal(Guid, Assert.Single(attached.Projects).ProjectGuid);
 
             Assert.Equal(DashboardLifecycle.Stopped, (await controller.RequestStopAsync()).Lifecycle);
-            await stop.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            await owner.Stopped.Task.WaitAsync(TimeSpan.FromSeconds(5));
         }
         finally
         {
@@ -56,7 +56,7 @@ public sealed class ControllerTests
     [Fact]
     public async Task ForceStop_WithoutConfirmationIsRefused()
     {
-        var (owner, _) = await StartOwnerAsync();
+        var owner = await TestHost.StartListenerAsync();
         await using var _1 = owner.Broker;
         await using var _2 = owner.App;
         await using var proxy = new BrokerHost(owner.Broker.PipeName);
@@ -69,20 +69,5 @@ public sealed class ControllerTests
         var refused = await controller.ForceStopAsync(confirmed: false);
         Assert.Equal(DashboardLifecycle.RunningExternal, refused.Lifecycle);
         Assert.Contains("confirmation", refused.Status);
-    }
-
-    private static async Task<((BrokerHost Broker, Microsoft.AspNetCore.Builder.WebApplication App, string Url), TaskCompletionSource)> StartOwnerAsync()
-    {
-        var broker = new BrokerHost(TestHost.NewPipe());
-        await broker.StartAsync();
-        var url = $"http://127.0.0.1:{TestHost.FreePort()}";
-        var stop = new TaskCompletionSource();
-        var app = HttpEndpoint.Build(broker, url, "key-3", () =>
-        {
-            stop.TrySetResult();
-            return Task.CompletedTask;
-        });
-        await app.StartAsync();
-        return ((broker, app, url), stop);
     }
 }

@@ -10,25 +10,10 @@ public sealed class HttpTests
 {
     private const string Guid = "dddddddd-0000-0000-0000-000000000004";
 
-    private static async Task<(BrokerHost Broker, Microsoft.AspNetCore.Builder.WebApplication App, string Url, TaskCompletionSource Stopped)> StartAsync()
-    {
-        var broker = new BrokerHost(TestHost.NewPipe());
-        await broker.StartAsync();
-        var url = $"http://127.0.0.1:{TestHost.FreePort()}";
-        var stopped = new TaskCompletionSource();
-        var app = HttpEndpoint.Build(broker, url, "key-1", () =>
-        {
-            stopped.TrySetResult();
-            return Task.CompletedTask;
-        });
-        await app.StartAsync();
-        return (broker, app, url, stopped);
-    }
-
     [Fact]
     public async Task McpHttp_InitializesListsAndCallsAToolOnTheListener()
     {
-        var (broker, app, url, _) = await StartAsync();
+        var (broker, app, url, _) = await TestHost.StartListenerAsync();
         await using var _1 = broker;
         await using var _2 = app;
         var panel = TestHost.StartStandIn(broker.PipeName, Guid, "Http");
@@ -64,7 +49,7 @@ public sealed class HttpTests
     [Fact]
     public async Task Gate_ChecksTheKeyAndTheDashboardsLocality()
     {
-        var (broker, app, url, stopped) = await StartAsync();
+        var (broker, app, url, stopped) = await TestHost.StartListenerAsync();
         await using var _1 = broker;
         await using var _2 = app;
         using var http = new HttpClient();

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using EtsMcp.BridgeContract;
 using EtsMcp.Server;
+using Microsoft.AspNetCore.Builder;
 
 namespace EtsMcp.Tests;
 
@@ -33,6 +34,22 @@ internal static class TestHost
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
+    }
+
+    /// <summary>An owning broker with its HTTP listener on a free loopback port; Stopped completes on POST /dashboard/stop.</summary>
+    public static async Task<(BrokerHost Broker, WebApplication App, string Url, TaskCompletionSource Stopped)> StartListenerAsync()
+    {
+        var broker = new BrokerHost(NewPipe());
+        await broker.StartAsync();
+        var url = $"http://127.0.0.1:{FreePort()}";
+        var stopped = new TaskCompletionSource();
+        var app = HttpEndpoint.Build(broker, url, "key-1", () =>
+        {
+            stopped.TrySetResult();
+            return Task.CompletedTask;
+        });
+        await app.StartAsync();
+        return (broker, app, url, stopped);
     }
 
     public static Process StartStandIn(string pipe, string guid, string name, bool fileAccess = false)
