@@ -267,8 +267,10 @@ public sealed class BrokerHost : IBrokerControl, IAsyncDisposable
     private static BridgeResponse Failure(int id, string code, string message) =>
         new() { Id = id, Ok = false, Error = new BridgeError { Code = code, Message = message } };
 
+    // A panel without an open project is listed but never ready, so no call targets it.
     private static ProjectDescriptor Describe(Session panel, bool ambiguous) =>
-        new(panel.ProjectGuid ?? string.Empty, panel.ProjectName ?? string.Empty, panel.Id, panel.Hello != null, ambiguous);
+        new(panel.ProjectGuid ?? string.Empty, panel.ProjectName ?? string.Empty, panel.Id,
+            panel.Hello != null && !string.IsNullOrEmpty(panel.ProjectGuid), ambiguous);
 
     private async Task<T> ControlAsync<T>(string op, object? args, CancellationToken cancellationToken)
     {

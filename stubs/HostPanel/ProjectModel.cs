@@ -43,7 +43,7 @@ public sealed class CatalogItem
     public string Name { get; set; } = string.Empty;
     public string Id { get; set; } = string.Empty;
     public string ApplicationVersion { get; set; } = string.Empty;
-    public string MediumType { get; set; } = "TP";
+    public string MediumType { get; set; } = "TP1";
     public List<string> Channels { get; set; } = new();
     public List<string> GroupObjects { get; set; } = new();
 }
@@ -60,7 +60,7 @@ public sealed class Seed
 
 public sealed class ProjectModel
 {
-    private static readonly string[] Media = ["TP", "PL110", "RF", "IP"];
+    private static readonly string[] Media = ["TP1", "PL110", "RF", "IP"];
     private readonly Seed _seed;
     private readonly Stack<string> _undo = new();
     private readonly Stack<string> _redo = new();
@@ -356,7 +356,7 @@ public sealed class ProjectModel
     private AddLineData AddLines(AddLineArgs a)
     {
         var area = Get(a.AreaPuid, "area");
-        var medium = Medium(a.MediumType ?? "TP");
+        var medium = Medium(a.MediumType ?? "TP1");
         var data = new AddLineData();
         for (var i = 0; i < Count(a.Count); i++)
         {

@@ -117,9 +117,14 @@ public sealed class ServerTests
             (await Assert.ThrowsAsync<BridgeException>(() => broker.AcquireTargetAsync(guid, CancellationToken.None))).Code;
 
         Assert.Equal(BrokerErrorCodes.ProjectUnavailable, await RefusedAsync(null));
-        var panels = new[] { TestHost.StartStandIn(pipe, GuidA, "A"), TestHost.StartStandIn(pipe, GuidB, "B") };
+        // A panel with no project open is listed, but never chosen as a target.
+        await using var projectless = await FakePanel.AttachAsync(pipe, null);
+        var panels = new[] { TestHost.StartStandIn(pipe, GuidA, "A") };
         try
         {
+            await TestHost.WaitReadyAsync(broker, 1);
+            Assert.Equal(GuidA, (await broker.AcquireTargetAsync(null, CancellationToken.None)).ProjectGuid);
+            panels = [.. panels, TestHost.StartStandIn(pipe, GuidB, "B")];
             await TestHost.WaitReadyAsync(broker, 2);
             Assert.Equal(BrokerErrorCodes.ProjectRequired, await RefusedAsync(null));
             Assert.Equal(BrokerErrorCodes.ProjectUnavailable, await RefusedAsync("cccccccc-0000-0000-0000-000000000003"));

@@ -106,7 +106,7 @@ internal sealed class FakePanel : IAsyncDisposable
 
     public TaskCompletionSource<int> Cancelled { get; } = new();
 
-    public static async Task<FakePanel> AttachAsync(string pipeName, string guid)
+    public static async Task<FakePanel> AttachAsync(string pipeName, string? guid)
     {
         var setup = (await BrokerHost.TrySetupAsync(pipeName,
             new SetupRequest(BrokerRoles.Panel, "fake", BrokerProtocol.SetupVersion, guid, "Fake"), CancellationToken.None))!;
@@ -120,7 +120,7 @@ internal sealed class FakePanel : IAsyncDisposable
         return panel;
     }
 
-    private async Task AnswerAsync(BridgeLineReader reader, string guid)
+    private async Task AnswerAsync(BridgeLineReader reader, string? guid)
     {
         while (await reader.ReadLineAsync(CancellationToken.None) is { } line)
         {
