@@ -253,7 +253,7 @@ public static class BridgeOps
         or ReadProperty or WriteProperty or CompareProperty or WriteControlProperty or ReadFunctionProperty or InvokeFunctionProperty
         or ReadResource or WriteResource or GetDeviceDescriptor or RestartDeviceManagement or MasterReset
         or TryChangeAuthorization or UseToolKey or ResetDevice or OverwriteIndividualAddress
-        or StartDownload or StartFirmwareUpdate or StartUnload or GetDownloadStatus or CancelDownload;
+        or StartDownload or StartFirmwareUpdate or StartUnload or GetDownloadStatus or CancelDownload or ReadHostFile;
 
     /// <summary>
     /// StartFirmwareUpdate appears in both this list and the bus list, so a caller that gates on

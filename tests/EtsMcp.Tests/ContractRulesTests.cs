@@ -194,6 +194,7 @@ public sealed class ContractRulesTests
         Assert.NotNull(RfFastAckRules.ValidateRfMode("Ready"));
         Assert.False(TryChangeAuthorizationKeyRules.IsInSdkRange(4294967296));
         Assert.True(BridgeOps.IsBusOp(BridgeOps.StartFirmwareUpdate) && BridgeOps.IsFileOp(BridgeOps.StartFirmwareUpdate));
+        Assert.True(BridgeOps.IsBusOp(BridgeOps.ReadHostFile) && BridgeOps.IsFileOp(BridgeOps.ReadHostFile));
         Assert.False(BridgeOps.IsBusOp(BridgeOps.ListDevices) || BridgeOps.IsFileOp(BridgeOps.ListDevices));
     }
 }
