@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace EtsMcp.BridgeContract
 {
-    #region Phase 8 — Tag
+    #region Tag
 
     /// <summary>
     /// Result of listing tags; Tags is created empty so a project without tags serializes as an
@@ -55,7 +55,7 @@ namespace EtsMcp.BridgeContract
 
     #endregion
 
-    #region Phase 8 — ToDoItem
+    #region ToDoItem
 
     public sealed class ToDoItemListData
     {
@@ -108,7 +108,7 @@ namespace EtsMcp.BridgeContract
 
     #endregion
 
-    #region Phase 8 — ProjectHistory
+    #region ProjectHistory
 
     public sealed class ProjectHistoryListData
     {
@@ -144,7 +144,7 @@ namespace EtsMcp.BridgeContract
 
     #endregion
 
-    #region Phase 8 — Traces (project-level only)
+    #region Traces (project-level only)
 
     public sealed class ProjectTraceListData
     {
@@ -168,7 +168,7 @@ namespace EtsMcp.BridgeContract
 
     #endregion
 
-    #region Phase 8 — UserFiles
+    #region UserFiles
 
     public sealed class UserFileListData
     {
@@ -221,7 +221,7 @@ namespace EtsMcp.BridgeContract
 
     #endregion
 
-    #region Phase 9 — FastAck reads
+    #region FastAck reads
 
     public sealed class RfFastAckSlotInfoData
     {
@@ -285,7 +285,7 @@ namespace EtsMcp.BridgeContract
 
     #endregion
 
-    #region Phase 10 — DeviceBinaryData
+    #region DeviceBinaryData
 
     public sealed class DeviceBinaryDataInfoData
     {
@@ -369,7 +369,7 @@ namespace EtsMcp.BridgeContract
 
     #endregion
 
-    #region Phase 10 — AddinData project-level
+    #region AddinData project-level
 
     public sealed class AddinDataInfoData
     {
@@ -413,7 +413,7 @@ namespace EtsMcp.BridgeContract
 
     #endregion
 
-    #region Phase 11 — Project topology and UDP setup write tools
+    #region Project topology and UDP setup write tools
 
     public sealed class MovedGroupAddressData
     {
