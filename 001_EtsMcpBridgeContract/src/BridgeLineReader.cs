@@ -24,7 +24,7 @@ public sealed class BridgeLineReader
     /// Returns null only on a clean close between messages. The limit counts raw bytes, including
     /// any trailing carriage return.
     /// </summary>
-    public async Task<string?> ReadLineAsync(CancellationToken cancellationToken, int maxBytes = 16 * 1024 * 1024)
+    public async Task<string?> ReadLineAsync(CancellationToken cancellationToken, int maxBytes = BridgeProtocol.MaxLineBytes)
     {
         _line.Clear();
 

@@ -82,15 +82,15 @@ namespace EtsMcp.BridgeContract
         /// side.
         /// </summary>
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        public SdkObjectReferenceData ? ParentInstallation { get; set; }
+        public SdkObjectReferenceData? ParentInstallation { get; set; }
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        public SdkObjectReferenceData ? ParentProject { get; set; }
+        public SdkObjectReferenceData? ParentProject { get; set; }
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        public string ? Id { get; set; }
+        public string? Id { get; set; }
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        public string ? Puid { get; set; }
+        public string? Puid { get; set; }
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        public Guid ? PersistedUniqueIdentifier { get; set; }
+        public Guid? PersistedUniqueIdentifier { get; set; }
     }
 
     /// <summary>Portable copy of an SDK object reference: its type, text, folder reference and metadata.</summary>
@@ -101,11 +101,11 @@ namespace EtsMcp.BridgeContract
         /// </summary>
         public string Type { get; set; } = string.Empty;
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        public string ? Text { get; set; }
+        public string? Text { get; set; }
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        public FolderReferenceData ? FolderReference { get; set; }
+        public FolderReferenceData? FolderReference { get; set; }
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        public SdkMetadataData ? Metadata { get; set; }
+        public SdkMetadataData? Metadata { get; set; }
     }
 
     /// <summary>Portable copy of an SDK folder reference.</summary>
@@ -116,15 +116,15 @@ namespace EtsMcp.BridgeContract
     /// <summary>Portable copy of SDK-style folder data.</summary>
     public sealed class FolderData
     {
-        public SdkObjectReferenceData ? Parent { get; set; }
+        public SdkObjectReferenceData? Parent { get; set; }
         public string ParameterBlockId { get; set; } = string.Empty;
         public string Icon { get; set; } = string.Empty;
         public string Text { get; set; } = string.Empty;
-        public SdkObjectReferenceData ? ParentTreeElement { get; set; }
+        public SdkObjectReferenceData? ParentTreeElement { get; set; }
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        public SdkMetadataData ? Metadata { get; set; }
+        public SdkMetadataData? Metadata { get; set; }
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        public FolderTraversalData ? Traversal { get; set; }
+        public FolderTraversalData? Traversal { get; set; }
         /// <summary>
         /// The list starts empty and non-null, so an object with no children still serializes as
         /// [].
@@ -135,7 +135,7 @@ namespace EtsMcp.BridgeContract
     /// <summary>Portable copy of a folder tree element's traversal data.</summary>
     public sealed class FolderTraversalData
     {
-        public string ? ParentReference { get; set; }
+        public string? ParentReference { get; set; }
         /// <summary>
         /// Reference and ChildrenReferences start non-null, so readers need not check them for
         /// null.
@@ -149,16 +149,16 @@ namespace EtsMcp.BridgeContract
     {
         public Guid Cookie { get; set; }
         public string SplitObjectType { get; set; } = string.Empty;
-        public SdkObjectReferenceData ? SplitRootObject { get; set; }
-        public SdkObjectReferenceData ? Parent { get; set; }
-        public int ? ParentCollectionSplitInfoCount { get; set; }
+        public SdkObjectReferenceData? SplitRootObject { get; set; }
+        public SdkObjectReferenceData? Parent { get; set; }
+        public int? ParentCollectionSplitInfoCount { get; set; }
     }
 
     /// <summary>Pure boundary conversions for device parameter data: base64 strings on the wire, byte[] and typed values toward the SDK.</summary>
     public static class SdkReadWriteBoundaryRules
     {
         /// <summary>Converts a dataBase64 write-blob assignment into byte[]: assigned when dataSpecified and dataBase64 != null; unspecified/null left unset; invalid base64 → error; never throws.</summary>
-        public static bool TryConvertBlobAssignment(bool dataSpecified, string ? dataBase64, out byte[] ? data, out string ? error)
+        public static bool TryConvertBlobAssignment(bool dataSpecified, string? dataBase64, out byte[]? data, out string? error)
         {
             data = null;
             error = null;
@@ -169,7 +169,7 @@ namespace EtsMcp.BridgeContract
             {
                 return true;
             }
-            if (Base64Wire.TryDecode(dataBase64, out byte[] ? decoded))
+            if (Base64Wire.TryDecode(dataBase64, out byte[]? decoded))
             {
                 data = decoded;
                 return true;
@@ -179,7 +179,7 @@ namespace EtsMcp.BridgeContract
         }
 
         /// <summary>Converts a requested value into byte[] for a raw parameter (base64 strings and integer byte arrays, checked against maxSize in bytes); never throws: invalid → error.</summary>
-        public static bool TryConvertRawParameter(JsonElement value, bool isRaw, uint? maxSize, out byte[] ? bytes, out string ? error)
+        public static bool TryConvertRawParameter(JsonElement value, bool isRaw, uint? maxSize, out byte[]? bytes, out string? error)
         {
             bytes = null;
             error = null;
@@ -243,7 +243,7 @@ namespace EtsMcp.BridgeContract
         }
 
         /// <summary>Converts a requested value into an SDK typed value: null/Null-kind → null, raw → blob rules above, string → string, integer number → long else double, true/false → bool; any other kind → error naming the correct form.</summary>
-        public static bool TryConvertParameterValue(JsonElement? value, bool isRaw, uint? maxSize, out object ? sdkValue, out string ? error)
+        public static bool TryConvertParameterValue(JsonElement? value, bool isRaw, uint? maxSize, out object? sdkValue, out string? error)
         {
             sdkValue = null;
             error = null;
@@ -258,7 +258,7 @@ namespace EtsMcp.BridgeContract
             // boolean is rejected there and is never converted to a typed value.
             if (isRaw)
             {
-                if (!TryConvertRawParameter(element, isRaw: true, maxSize, out byte[] ? rawBytes, out error))
+                if (!TryConvertRawParameter(element, isRaw: true, maxSize, out byte[]? rawBytes, out error))
                 {
                     return false;
                 }
@@ -356,7 +356,7 @@ namespace EtsMcp.BridgeContract
         /// <summary>
         /// Pure check for the catalog ops' `source` contract field; null/empty is accepted (it is resolved by the host).
         /// </summary>
-        public static string ? ValidateSource(string ? source)
+        public static string? ValidateSource(string? source)
         {
             if (string.IsNullOrEmpty(source))
             {

@@ -155,7 +155,7 @@ namespace EtsMcp.BridgeContract
     {
         /// <summary>16-bit KNX group address value.</summary>
         public int Address { get; set; }
-                /// <summary>PUID of the GroupAddress to update.</summary>
+        /// <summary>PUID of the GroupAddress to update.</summary>
         public string Puid { get; set; } = string.Empty;
     }
 
@@ -180,7 +180,7 @@ namespace EtsMcp.BridgeContract
     {
         /// <summary>New 16-bit KNX address value.</summary>
         public int Address { get; set; }
-                /// <summary>PUID of the DeviceInstance to update.</summary>
+        /// <summary>PUID of the DeviceInstance to update.</summary>
         public string Puid { get; set; } = string.Empty;
     }
 
@@ -209,7 +209,7 @@ namespace EtsMcp.BridgeContract
         public bool? Global { get; set; }
         /// <summary>Optional new security mode: None, Auto, or Manual.</summary>
         public string SecurityMode { get; set; }
-                /// <summary>PUID of the GroupAddress to update.</summary>
+        /// <summary>PUID of the GroupAddress to update.</summary>
         public string Puid { get; set; } = string.Empty;
     }
 
@@ -241,7 +241,7 @@ namespace EtsMcp.BridgeContract
         public uint? Sub { get; set; }
         /// <summary>Clears any DPT type assignment when true.</summary>
         public bool Clear { get; set; }
-                /// <summary>PUID of the GroupAddress to update.</summary>
+        /// <summary>PUID of the GroupAddress to update.</summary>
         public string Puid { get; set; } = string.Empty;
     }
 
@@ -298,7 +298,7 @@ namespace EtsMcp.BridgeContract
         public string Description { get; set; }
         /// <summary>Optional new completion status string.</summary>
         public string CompletionStatus { get; set; }
-                /// <summary>PUID of the compatible current/target descriptive-details object.</summary>
+        /// <summary>PUID of the compatible current/target descriptive-details object.</summary>
         public string Puid { get; set; } = string.Empty;
     }
 
@@ -312,7 +312,7 @@ namespace EtsMcp.BridgeContract
         public string Comment { get; set; }
         /// <summary>Optional new description string.</summary>
         public string Description { get; set; }
-                /// <summary>PUID of the exact compatible text-details object to update.</summary>
+        /// <summary>PUID of the exact compatible text-details object to update.</summary>
         public string Puid { get; set; } = string.Empty;
     }
 
@@ -470,7 +470,7 @@ namespace EtsMcp.BridgeContract
         public ushort? MulticastTtl { get; set; }
         /// <summary>Optional routing multicast address in x.x.x.x form.</summary>
         public string RoutingMulticastAddress { get; set; }
-                /// <summary>PUID of the Line to update.</summary>
+        /// <summary>PUID of the Line to update.</summary>
         public string Puid { get; set; } = string.Empty;
     }
 
@@ -498,7 +498,7 @@ namespace EtsMcp.BridgeContract
     {
         /// <summary>IP domain address to assign.</summary>
         public long DomainAddress { get; set; }
-                /// <summary>PUID of the LineSegment to update.</summary>
+        /// <summary>PUID of the LineSegment to update.</summary>
         public string Puid { get; set; } = string.Empty;
     }
 
