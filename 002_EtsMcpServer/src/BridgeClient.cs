@@ -89,12 +89,12 @@ public sealed class BridgeClient : IBridgeClient
             TargetSessionId = active.PanelSessionId,
             ExpectedProjectGuid = active.ProjectGuid,
         };
-        var broker = await _broker.ForwardAsync(
+        var response = await _broker.ForwardAsync(
             request, timeout ?? TimeSpan.FromSeconds(30), cancellationToken,
             BrokerRuntime.ProgressSink(progress));
         // Turning the broker reply into data or a BridgeException, including the timing fields,
         // happens here; this class does not read protocol fields itself.
-        return BrokerRuntime.Result<T>(broker, op);
+        return BrokerRuntime.Result<T>(response, op);
     }
 
     /// <summary>重新向面板发一次 hello，刷新并返回能力清单。</summary>

@@ -82,7 +82,7 @@ public sealed partial class EtsProjectWriteTools
         // original base64 string, not the decoded bytes. Unlike most messages here, this one does
         // not quote the value, in keeping with the promise that key material is never echoed.
         if (loadedToolKeyBase64 is not null
-            && !Base64Wire.TryDecode(loadedToolKeyBase64, out var loadedToolKeyBytes))
+            && !Base64Wire.TryDecode(loadedToolKeyBase64, out _))
             return Task.FromResult(ToolJsonEnvelope("invalid_args",
                 "loadedToolKeyBase64 must contain valid base64."));
 

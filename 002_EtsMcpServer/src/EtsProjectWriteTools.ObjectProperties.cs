@@ -52,12 +52,12 @@ public sealed partial class EtsProjectWriteTools
     /// requireStrategy so the other copy siblings stay unchanged.
     /// </summary>
     private Task<string> CopyObjectsCore(
-        string            op, string          argName, string[] puids, int            copyCount,
-        string?           addressAllocation,
-        int               startAddressOrOffset, string?           groupAddressStrategy = null,
-        string?           strategyRangePuid = null,
-        int?              strategyStartAddressOrOffset = null, int? strategyOffset = null,
-        bool              requireStrategy = false,
+        string op, string argName, string[] puids, int copyCount,
+        string? addressAllocation,
+        int startAddressOrOffset, string? groupAddressStrategy = null,
+        string? strategyRangePuid = null,
+        int? strategyStartAddressOrOffset = null, int? strategyOffset = null,
+        bool requireStrategy = false,
         CancellationToken cancellationToken = default)
     {
         // Refused before any bridge call. The error names argName so the caller sees the parameter
